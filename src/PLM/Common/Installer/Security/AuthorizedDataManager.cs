@@ -18,8 +18,7 @@ namespace Kingdee.K3.PLM.Common.Installer.Security
 
         protected bool IsConverted(Context ctx)
         {
-            int num = DBUtils.ExecuteScalar<int>(ctx, string.Format("SELECT 1 FROM T_PLM_SYS_CONFIG WHERE FID='{0}'", MARK_KEY), 0);
-            return !(num == 0);
+            return DBUtils.ExecuteScalar<int>(ctx, string.Format("SELECT 1 FROM T_PLM_SYS_CONFIG WHERE FID='{0}'", MARK_KEY), 0) != 0;
         }
 
         protected void SetConverted(Context ctx)
@@ -672,11 +671,10 @@ UNION ALL
         {
             if (progress == null)
                 return new Action<string, int>((s, p) => { });
-            int itemcurrent = current; int itemrate = rate;
             string oldS = ""; int oldP = 0;
             return new Action<string, int>((s, p) =>
             {
-                p = itemcurrent + (p * itemrate / 100);
+                p = current + (p * rate / 100);
                 if (oldS == s && p == oldP)
                     return;
                 progress.Invoke(itemName + "->" + s, p);
